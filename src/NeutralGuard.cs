@@ -508,14 +508,14 @@ namespace VellaRa
         }
 
         /// <summary>
-        /// UnpatchSelf removes every patch under this Harmony id, including the recall prefix
+        /// UnpatchAll with this Harmony id removes every patch under it, including the recall prefix
         /// installed at runtime.
         /// </summary>
         private void OnDestroy()
         {
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
         }
