@@ -50,7 +50,11 @@ namespace VellaRa
                 if (!VellaRaPlugin.IsFullDamageProtectionEnabled()) return true;
                 Player owner = NeutralGuardCompanionOwner.GetOwner(__instance);
                 Character target = __args.Length > 0 ? __args[0] as Character : null;
-                return owner == null || target != owner;
+                if (owner == null || target == null) return true;
+
+                bool blocked = target == owner;
+                NeutralGuardDiagnostics.LogDecision("MonsterAI.SetTarget", target, blocked, blocked ? "CompanionOwnerTarget" : "NotCompanionOwner");
+                return !blocked;
             }
             catch (Exception error)
             {
@@ -89,7 +93,11 @@ namespace VellaRa
             {
                 if (__result == null || !VellaRaPlugin.IsFullDamageProtectionEnabled()) return;
                 Player owner = NeutralGuardCompanionOwner.GetOwner(__instance);
-                if (owner != null && __result == owner) __result = null;
+                if (owner == null) return;
+
+                bool blocked = __result == owner;
+                NeutralGuardDiagnostics.LogDecision("BaseAI.GetTargetCreature", __result, blocked, blocked ? "CompanionOwnerTarget" : "NotCompanionOwner");
+                if (blocked) __result = null;
             }
             catch (Exception error)
             {
@@ -108,8 +116,12 @@ namespace VellaRa
     {
         internal static bool Prefix(object[] __args)
         {
+            if (!VellaRaPlugin.IsFullDamageProtectionEnabled()) return true;
+
             string reason = __args.Length > 1 ? __args[1] as string : null;
-            return !(VellaRaPlugin.IsFullDamageProtectionEnabled() && reason == "friendly fire");
+            bool blocked = reason == "friendly fire";
+            NeutralGuardDiagnostics.LogDecision("PocketDvergerEmergencyRecall.Trigger", __args[0] as Player, blocked, "RecallReason=" + reason);
+            return !blocked;
         }
     }
 }

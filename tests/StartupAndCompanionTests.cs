@@ -23,6 +23,12 @@ namespace NeutralGuard.Tests
         {
             return new MethodBase[]
             {
+                AccessTools.Method(typeof(Character), "Damage"),
+                AccessTools.Method(typeof(Character), "RPC_Damage"),
+                AccessTools.Method(typeof(MonsterAI), "OnDamaged"),
+                AccessTools.Method(typeof(Aoe), "ShouldHit"),
+                AccessTools.Method(typeof(Projectile), "DoAOE"),
+                AccessTools.Method(typeof(Projectile), "IsValidTarget"),
                 AccessTools.Method(typeof(MonsterAI), "SetTarget"),
                 AccessTools.DeclaredMethod(typeof(BaseAI), "GetTargetCreature"),
                 AccessTools.DeclaredMethod(typeof(MonsterAI), "GetTargetCreature"),
@@ -100,7 +106,7 @@ namespace NeutralGuard.Tests
             Player player = PluginFixture.NewPlayer();
 
             VellaRaPlugin.BlockAllNeutralDamage.Value = true;
-            Assert.Equal("", _fixture.Capture(() => PocketDvergerEmergencyRecall.Trigger(player, "friendly fire")));
+            Assert.DoesNotContain("Emergency recall", _fixture.Capture(() => PocketDvergerEmergencyRecall.Trigger(player, "friendly fire")));
             Assert.Contains("Emergency recall (low health)", _fixture.Capture(() => PocketDvergerEmergencyRecall.Trigger(player, "low health")));
 
             VellaRaPlugin.BlockAllNeutralDamage.Value = false;
