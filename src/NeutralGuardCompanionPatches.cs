@@ -19,6 +19,20 @@ namespace VellaRa
             GameObject follow = monsterAI != null ? monsterAI.GetFollowTarget() : null;
             return follow != null ? follow.GetComponent<Player>() : null;
         }
+
+        /// <summary>
+        /// True when the target is the companion's own owner. Both owner-target guards decide and
+        /// log here, so a creature that follows no player, or no target, gives no decision.
+        /// </summary>
+        internal static bool IsOwnerTarget(string route, BaseAI baseAI, Character target)
+        {
+            Player owner = GetOwner(baseAI);
+            if (owner == null || target == null) return false;
+
+            bool blocked = target == owner;
+            NeutralGuardDiagnostics.LogDecision(route, target, blocked, blocked ? "CompanionOwnerTarget" : "NotCompanionOwner");
+            return blocked;
+        }
     }
 
     /// <summary>
@@ -48,13 +62,8 @@ namespace VellaRa
             try
             {
                 if (!VellaRaPlugin.IsFullDamageProtectionEnabled()) return true;
-                Player owner = NeutralGuardCompanionOwner.GetOwner(__instance);
                 Character target = __args.Length > 0 ? __args[0] as Character : null;
-                if (owner == null || target == null) return true;
-
-                bool blocked = target == owner;
-                NeutralGuardDiagnostics.LogDecision("MonsterAI.SetTarget", target, blocked, blocked ? "CompanionOwnerTarget" : "NotCompanionOwner");
-                return !blocked;
+                return !NeutralGuardCompanionOwner.IsOwnerTarget("MonsterAI.SetTarget", __instance, target);
             }
             catch (Exception error)
             {
@@ -91,13 +100,8 @@ namespace VellaRa
         {
             try
             {
-                if (__result == null || !VellaRaPlugin.IsFullDamageProtectionEnabled()) return;
-                Player owner = NeutralGuardCompanionOwner.GetOwner(__instance);
-                if (owner == null) return;
-
-                bool blocked = __result == owner;
-                NeutralGuardDiagnostics.LogDecision("BaseAI.GetTargetCreature", __result, blocked, blocked ? "CompanionOwnerTarget" : "NotCompanionOwner");
-                if (blocked) __result = null;
+                if (!VellaRaPlugin.IsFullDamageProtectionEnabled()) return;
+                if (NeutralGuardCompanionOwner.IsOwnerTarget("BaseAI.GetTargetCreature", __instance, __result)) __result = null;
             }
             catch (Exception error)
             {
