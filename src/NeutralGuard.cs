@@ -183,7 +183,7 @@ namespace VellaRa
             // the companion's type may only load later.
             StartCoroutine(RefreshLanguageAfterStartup());
             StartCoroutine(InstallPocketDvergrEmergencyRecallGuard());
-            Logger.LogInfo("Brinolix's Neutral Guard 0.0.1 loaded.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
             // This list is fixed text and is not derived from what PatchAll actually applied.
             Logger.LogInfo("Installed patches: Character.Damage, Character.RPC_Damage, MonsterAI.OnDamaged, Pocket Dvergr owner-target guards (MonsterAI.SetTarget / BaseAI.GetTargetCreature), Aoe.ShouldHit, Projectile.DoAOE scope, Projectile.IsValidTarget.");
             Logger.LogInfo("Pocket Dvergr friendly-fire emergency recall guard: runtime installation pending.");
