@@ -44,7 +44,7 @@ namespace VellaRa
         {
             ModLog = Logger;
             // Must run before any BindLocalized call, because BindLocalized binds through the
-            // static InstanceConfig and would get a null ConfigFile otherwise.
+            // static _config and would get a null ConfigFile otherwise.
             _config = Config;
 
             // Bound first, and resolved at once by the call below, so the later BindLocalized
@@ -303,7 +303,7 @@ namespace VellaRa
             };
 
             // Depends on _config already being assigned in Awake.
-            ConfigEntry<T> entry = InstanceConfig.Bind(
+            ConfigEntry<T> entry = _config.Bind(
                 section,
                 key,
                 defaultValue,
@@ -322,9 +322,8 @@ namespace VellaRa
 
         private readonly static List<LocalizedConfigMetadata> LocalizedConfigEntries = new List<LocalizedConfigMetadata>();
 
-        // Static accessor for helper methods in the same file.
+        // Static copy of Config for the static BindLocalized.
         private static ConfigFile _config;
-        private static ConfigFile InstanceConfig => _config;
 
         /// <summary>
         /// Resolves lazily if nothing has initialised the cache yet.
